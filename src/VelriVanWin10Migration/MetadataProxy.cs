@@ -34,15 +34,15 @@ namespace IxmeZo.Mseries.MetadataSrv
 
         public uint OpenExclusive
         {
-            get { return 0; }
+            get { return (uint)AssetAccess.AssetOpenExclusive; }
         }
         public uint OpenReadWrite
         {
-            get { return 0; }
+            get { return (uint)AssetAccess.AssetOpenReadWrite; }
         }
         public uint OpenReadOnly
         {
-            get { return 0; }
+            get { return (uint)AssetAccess.AssetOpenReadOnly; }
         }
 
         public delegate void AddNoticeDelegate(object noticeObj, out Exception err);
@@ -2135,6 +2135,55 @@ namespace IxmeZo.Mseries.MetadataSrv
         }
 
         public delegate void CopyDelegate(string volume, uint flags, out object snapshot, out uint iterCount, out int index, out Exception err);
+        public void Copy(string volume, uint flags, out object snapshot, out uint iterCount, out int index)
+        {
+            MetadataConnection primary;
+            MetadataConnection backup;
+            GetPrimaryConnection(volume, out primary, out backup);
+
+            snapshot = null;
+            iterCount = 0;
+            index = 0;
+            int attempt = 0;
+            WaitResult result = WaitResult.WaitTimeout;
+            for (int ii = 0; ii < 1; ++ii)
+            {
+                Exception err;
+                CopyDelegate del = new CopyDelegate(primary.Copy);
+                IAsyncResult aResult = del.BeginInvoke(volume, flags, out snapshot, out iterCount, out index, out err, null, del);
+                result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
+                    NormalTimeout, 6, ref attempt);
+                if (result == WaitResult.WaitSucceeded)
+                {
+                    del.EndInvoke(out snapshot, out iterCount, out index, out err, aResult);
+                    if (ProcessDelegateReturn(primary, backup, aResult, err))
+                        break;
+
+                    Copy(volume, flags, out snapshot, out iterCount, out index);
+                    break;
+                }
+                else if (result == WaitResult.WaitFailover)
+                {
+                    AbandonDelegate(aResult);
+                    Copy(volume, flags, out snapshot, out iterCount, out index);
+                    break;
+                }
+                else
+                {
+                    AbandonDelegate(aResult);
+                }
+            }
+
+            if (result == WaitResult.WaitTimeout)
+            {
+                string description = string.Format("Copy(): timed out for '{0}'", volume);
+                MetadataException exc = new MetadataException(description, -2147200430);
+                exc.LogError();
+                exc.LogEntryPoint("MetadataProxy.Copy");
+                exc.ThrowComError();
+            }
+        }
+
 
         public delegate ushort EnumerateAssetsDelegate(string clientId, string binPath, out int count, out Exception err);
         public ushort EnumerateAssets(string clientId, string binPath, out int count)

@@ -18,6 +18,22 @@ namespace IxmeZo.Mseries.MetadataSrv
     }
 
     [ComVisible(true)]
+    [Guid("1D0A50BB-9C59-4609-865F-520402E5EB95")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IMetadataSrvAdmin
+    {
+        /// <summary>
+        /// Gets a value indicating whether the server's database is online.
+        /// </summary>
+        bool IsOnline { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the server is the primary of its pair.
+        /// </summary>
+        bool IsPrimary { get; }
+    }
+
+    [ComVisible(true)]
     [Guid("48DF93A0-D5ED-41b5-A3B7-21E09FBFEE63")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IMetadataCache
@@ -641,6 +657,7 @@ namespace IxmeZo.Mseries.MetadataSrv
     public enum WaitResult
     {
         WaitOK = 0,
+        WaitSucceeded = WaitOK,
         WaitTimeout = 1,
         WaitFailover = 2
     }
