@@ -2506,7 +2506,52 @@ namespace IxmeZo.Mseries.MetadataSrv
         public delegate string GetBaseDirDelegate(string volume, out Exception err);
         public string GetBaseDir(string volume)
         {
-            return _dbCacheAccess.GetBaseDir(volume);
+            MetadataConnection primary;
+            MetadataConnection backup;
+            GetPrimaryConnection(volume, out primary, out backup);
+            if (primary.UseClipCache)
+                return _dbCacheAccess.GetBaseDir(volume);
+
+            string ret = "";
+            int attempt = 0;
+            WaitResult result = WaitResult.WaitTimeout;
+            for (int ii = 0; ii < 1; ++ii)
+            {
+                Exception err;
+                GetBaseDirDelegate del = new GetBaseDirDelegate(primary.GetBaseDir);
+                IAsyncResult aResult = del.BeginInvoke(volume, out err, null, del);
+                result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
+                    NormalTimeout, 6, ref attempt);
+                if (result == WaitResult.WaitSucceeded)
+                {
+                    ret = del.EndInvoke(out err, aResult);
+                    if (ProcessDelegateReturn(primary, backup, aResult, err))
+                        break;
+
+                    ret = GetBaseDir(volume);
+                    break;
+                }
+                else if (result == WaitResult.WaitFailover)
+                {
+                    AbandonDelegate(aResult);
+                    ret = GetBaseDir(volume);
+                    break;
+                }
+                else
+                {
+                    AbandonDelegate(aResult);
+                }
+            }
+
+            if (result == WaitResult.WaitTimeout)
+            {
+                string description = string.Format("GetBaseDir(): timed out for '{0}'", volume);
+                MetadataException exc = new MetadataException(description, -2147200430);
+                exc.LogError();
+                exc.LogEntryPoint("MetadataProxy.GetBaseDir");
+                exc.ThrowComError();
+            }
+            return ret;
         }
 
         public delegate string GetBinIdDelegate(string binPath, out Exception err);
