@@ -3,14 +3,14 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace MetadataProxy.Tests
+namespace MetadataProxyTests
 {
     public class XmlVersionTests
     {
         [Fact]
         public void Version1And2DocumentsConvertToVersion4AndOthersAreRefused()
         {
-            IMetadataCache2 proxy = new IxmeZo.Mseries.MetadataSrv.MetadataProxy();
+            IMetadataCache2 proxy = new MetadataProxy();
             string xml;
             Assert.True(proxy.ToVersionXmlStr("<clip version=\"1\"><title>A</title></clip>", 4, out xml));
             Assert.Equal("<clip version=\"4\"><title>A</title></clip>", xml);
