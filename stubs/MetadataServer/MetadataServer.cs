@@ -170,13 +170,13 @@ namespace IxmeZo.Mseries.MetadataSrv {
 
         public void CreateAsset(string clientId, string assetPath, string xml) {
             ParentId(assetPath);
-            Change("INSERT OR REPLACE INTO assets (id, binid, path, xml) SELECT {0}, id, {1}, {2} FROM bins WHERE id = {3}",
+            Change("INSERT OR IGNORE INTO assets (id, binid, path, xml) SELECT {0}, id, {1}, {2} FROM bins WHERE id = {3}",
                 Guid.NewGuid().ToString(), assetPath, xml, _cache.GetBinId(Parent(assetPath)));
         }
 
         public void CreateBin(string clientId, string binPath) {
             string parentId = ParentId(binPath);
-            Change("INSERT OR REPLACE INTO bins (id, parentid, path) SELECT {0}, {1}, {2} FROM volume WHERE name = {3}",
+            Change("INSERT OR IGNORE INTO bins (id, parentid, path) SELECT {0}, {1}, {2} FROM volume WHERE name = {3}",
                 Guid.NewGuid().ToString(), parentId, binPath, binPath.Substring(0, binPath.IndexOf(':') + 1));
         }
 
