@@ -65,7 +65,7 @@ namespace MetadataProxyTests
             ClientId = Proxy.RegisterClient("test", "alice", "");
         }
 
-        protected static void WaitUntil(Func<bool> condition)
+        internal static void WaitUntil(Func<bool> condition)
         {
             for (int ii = 0; ii < 100 && !condition(); ++ii)
                 Thread.Sleep(100);
