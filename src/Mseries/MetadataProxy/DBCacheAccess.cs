@@ -132,9 +132,7 @@ namespace IxmeZo.Mseries.MetadataSrv {
 
         public void RemoveId(string id) {
             lock (_lock) {
-                string path = PathOfId(id);
-                string under = Quote(path + "/");
-                string match = "path = " + Quote(path) + " OR substr(path, 1, " + (path.Length + 1) + ") = " + under;
+                string match = PathAndBelow(PathOfId(id));
                 Apply("DELETE FROM extensions WHERE assetid IN (SELECT id FROM assets WHERE " + match + ")", true);
                 Apply("DELETE FROM assets WHERE " + match, true);
                 Apply("DELETE FROM bins WHERE " + match, true);
@@ -144,7 +142,7 @@ namespace IxmeZo.Mseries.MetadataSrv {
         public void RenameId(string id, string newPath) {
             lock (_lock) {
                 string path = PathOfId(id);
-                string match = "path = " + Quote(path) + " OR substr(path, 1, " + (path.Length + 1) + ") = " + Quote(path + "/");
+                string match = PathAndBelow(path);
                 string parentId = "COALESCE((SELECT id FROM bins WHERE path = " + Quote(newPath.Substring(0, Math.Max(newPath.LastIndexOf('/'), 0))) + "), '')";
                 Apply("UPDATE assets SET path = " + Quote(newPath) + " || substr(path, " + (path.Length + 1) + ") WHERE " + match, true);
                 Apply("UPDATE bins SET path = " + Quote(newPath) + " || substr(path, " + (path.Length + 1) + ") WHERE " + match, true);
@@ -325,6 +323,11 @@ namespace IxmeZo.Mseries.MetadataSrv {
 
         private static string Quote(string value) {
             return (value == null) ? "NULL" : "'" + value.Replace("'", "''") + "'";
+        }
+
+        // The SQL condition for a record's path and the paths below it
+        private static string PathAndBelow(string path) {
+            return "path = " + Quote(path) + " OR substr(path, 1, " + (path.Length + 1) + ") = " + Quote(path + "/");
         }
 
         private static string Where(string where) {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace IxmeZo.Mseries.MetadataSrv {
     // The recent notices of a primary/backup pair, resent to the server that becomes primary.
     public class NoticeCache {
-        public const int MaxNotices = 100;
+        private const int MaxNotices = 100;
 
         private List<object> _notices = new List<object>();
 
