@@ -47,7 +47,6 @@ namespace IxmeZo.Mseries.MetadataSrv {
         private static ushort _lastResultCode;
         private static string _instanceId = Guid.NewGuid().ToString();
         private static uint _iterCount = (uint)new Random().Next(1, int.MaxValue);
-        private static uint _updateCount;
 
         private bool _clientCache;
 
@@ -125,7 +124,7 @@ namespace IxmeZo.Mseries.MetadataSrv {
 
         public IntPtr GetInstanceId(ref uint updateCount) {
             lock (_lock) {
-                updateCount = _updateCount;
+                updateCount = (uint)_changes.Count;
                 return Marshal.StringToCoTaskMemAuto(_instanceId);
             }
         }
@@ -358,7 +357,6 @@ namespace IxmeZo.Mseries.MetadataSrv {
                 Execute(v.Connection, change);
             }
             _changes.Add(new Change { Sql = change, Own = own });
-            _updateCount++;
         }
 
         private static void Read(SqliteConnection connection, string sql, object arg, Result result) {
