@@ -259,7 +259,17 @@ namespace IxmeZo.Mseries.MetadataSrv {
             ResendRegisteredClients();
 
             // Put last clip changes in case the primary missed them
-            MetadataSrv.AddNotice(_recentNoticeCache.PopNotices());
+            // If the server is lost meanwhile, keep them for the next primary and connect again
+            object notices = _recentNoticeCache.PopNotices();
+            try {
+                MetadataSrv.AddNotice(notices);
+            } catch {
+                foreach (object notice in (object[])notices) {
+                    _recentNoticeCache.AddNotice(notice);
+                }
+                FailConnection();
+                return;
+            }
 
             // The new primary needs to be a full copy of the old primary
             // This is triggered by the _chgIndex being 0
