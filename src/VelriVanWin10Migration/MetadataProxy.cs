@@ -1392,6 +1392,13 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     RegisterClientDelegate del = new RegisterClientDelegate(connection.RegisterClient);
                     del(machine, name, password, domain, encrypted, clientId, out err);
+                    if (err != null)
+                    {
+                        MetadataException exc = new MetadataException(err);
+                        exc.LogError();
+                        exc.LogEntryPoint("MetadataProxy.RegisterClientEx");
+                        exc.ThrowComError();
+                    }
                 }
             }
             serverConnections.Clear();
@@ -1408,6 +1415,13 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     RegisterClientDelegate del = new RegisterClientDelegate(connection.RegisterClient);
                     del(machine, name, password, domain, encrypted, clientId, out err);
+                    if (err != null)
+                    {
+                        MetadataException exc = new MetadataException(err);
+                        exc.LogError();
+                        exc.LogEntryPoint("MetadataProxy.ReregisterClient");
+                        exc.ThrowComError();
+                    }
                 }
             }
             serverConnections.Clear();

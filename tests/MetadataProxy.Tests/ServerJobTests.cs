@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using IxmeZo.Mseries.MetadataSrv;
 using Microsoft.Win32;
 using Xunit;
@@ -63,6 +65,18 @@ namespace MetadataProxyTests
             Assert.Equal("NU", Proxy.GetAssetState(bob, "", Story, 0));
             Proxy.ReregisterClient(bob, "test", "bob", "secret", "domain", false);
             Assert.Equal("N", Proxy.GetAssetState(bob, "", Story, 0));
+        }
+
+        [Fact]
+        public void ARegistrationTheServerFailsIsAComError()
+        {
+            Connect(false);
+            Server.Signal("STOP");
+            Thread.Sleep(1000); // the connection monitor now waits on the stopped server, which is still primary
+            Task<string> registration = Task.Run(() => Proxy.RegisterClient("test", "bob", ""));
+            Thread.Sleep(1000);
+            Server.Dispose();
+            Assert.Throws<COMException>(() => registration.GetAwaiter().GetResult());
         }
 
         [Fact]
