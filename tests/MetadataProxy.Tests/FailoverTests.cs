@@ -50,6 +50,27 @@ namespace MetadataProxyTests
             }
         }
 
+        // Connects to the pair, registers a client and adds a notice; then the primary stops and the backup takes over.
+        private string NoticeThenTakeOver(StandInServer primary, StandInServer backup)
+        {
+            _proxy.ConnectEx("127.0.0.1", "127.0.0.2", "MV1:", false);
+            string clientId = _proxy.RegisterClient("test", "alice", "");
+            _proxy.AddNotice("MV1:", "Story1 was played");
+
+            primary.Dispose();
+            ServerTest.WaitUntil(() => !_proxy.IsServerConnected("MV1:"));
+            backup.TakeOverAsPrimary();
+            return clientId;
+        }
+
+        private void AssertTheNoticeIsInTheChangeFeed()
+        {
+            uint iterCount = 0;
+            int index = 0;
+            Assert.Contains((string[])_proxy.GetChanges(ref iterCount, ref index, 100, true),
+                change => change.Contains("'Story1 was played'"));
+        }
+
         [Fact]
         public void TheBackupTakesOverWithTheClientsAndNoticesResentToIt()
         {
@@ -58,22 +79,13 @@ namespace MetadataProxyTests
             {
                 try
                 {
-                    _proxy.ConnectEx("127.0.0.1", "127.0.0.2", "MV1:", false);
-                    string clientId = _proxy.RegisterClient("test", "alice", "");
-                    _proxy.AddNotice("MV1:", "Story1 was played");
-
-                    primary.Dispose();
-                    ServerTest.WaitUntil(() => !_proxy.IsServerConnected("MV1:"));
-                    backup.TakeOverAsPrimary();
+                    string clientId = NoticeThenTakeOver(primary, backup);
                     ServerTest.WaitUntil(() => _proxy.IsServerConnected("MV1:"));
 
                     _proxy.CreateBin(clientId, "MV1:/News");
                     Assert.True(_proxy.BinExists(clientId, "MV1:/News"));
                     Assert.Equal("N", _proxy.GetAssetState(clientId, "", "MV1:/News/Story1", 0));
-                    uint iterCount = 0;
-                    int index = 0;
-                    Assert.Contains((string[])_proxy.GetChanges(ref iterCount, ref index, 100, true),
-                        change => change.Contains("'Story1 was played'"));
+                    AssertTheNoticeIsInTheChangeFeed();
                 }
                 finally
                 {
@@ -92,22 +104,13 @@ namespace MetadataProxyTests
                 StandInServer restarted = null;
                 try
                 {
-                    _proxy.ConnectEx("127.0.0.1", "127.0.0.2", "MV1:", false);
-                    _proxy.RegisterClient("test", "alice", "");
-                    _proxy.AddNotice("MV1:", "Story1 was played");
-
-                    primary.Dispose();
-                    ServerTest.WaitUntil(() => !_proxy.IsServerConnected("MV1:"));
-                    backup.TakeOverAsPrimary();
+                    NoticeThenTakeOver(primary, backup);
                     ServerTest.WaitUntil(() => trigger.Fired);
                     restarted = new StandInServer("127.0.0.2");
                     Thread.Sleep(15000); // the connection monitor waits 15 s before it connects again
                     ServerTest.WaitUntil(() => _proxy.IsServerConnected("MV1:"));
 
-                    uint iterCount = 0;
-                    int index = 0;
-                    Assert.Contains((string[])_proxy.GetChanges(ref iterCount, ref index, 100, true),
-                        change => change.Contains("'Story1 was played'"));
+                    AssertTheNoticeIsInTheChangeFeed();
                 }
                 finally
                 {
