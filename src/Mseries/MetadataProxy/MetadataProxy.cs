@@ -55,12 +55,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 AddNoticeDelegate del = new AddNoticeDelegate(primary.AddNotice);
                 IAsyncResult aResult = del.BeginInvoke(noticeObj, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -103,12 +103,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 AssetExistsDelegate del = new AssetExistsDelegate(primary.AssetExists);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -152,12 +152,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 BinExistsDelegate del = new BinExistsDelegate(primary.BinExists);
                 IAsyncResult aResult = del.BeginInvoke(clientId, binPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -200,12 +200,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 CloseAssetDelegate del = new CloseAssetDelegate(primary.CloseAsset);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -346,13 +346,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 CreateAssetDelegate del = new CreateAssetDelegate(primary.CreateAsset);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetPath, xml, out err,
                     null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -395,12 +395,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 CreateBinDelegate del = new CreateBinDelegate(primary.CreateBin);
                 IAsyncResult aResult = del.BeginInvoke(clientId, binPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -443,12 +443,12 @@ namespace IxmeZo.Mseries.MetadataSrv
             DateTime start = DateTime.Now;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 DeleteAssetDelegate del = new DeleteAssetDelegate(primary.DeleteAsset);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    LongTimeout, 6, ref attempt);
+                    LongTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -494,12 +494,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 DeleteAttachmentDelegate del = new DeleteAttachmentDelegate(primary.DeleteAttachment);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, attachmentId,  out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -541,12 +541,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 DeleteBinDelegate del = new DeleteBinDelegate(primary.DeleteBin);
                 IAsyncResult aResult = del.BeginInvoke(clientId, binPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -588,13 +588,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 DeleteFilesDelegate del = new DeleteFilesDelegate(primary.DeleteFiles);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, fileList, out err,
                     null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -749,13 +749,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 ModifyAssetDelegate del = new ModifyAssetDelegate(primary.ModifyAsset);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, assetPath, openFlags, xml,
                     noticeList, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -798,13 +798,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 MoveAssetDelegate del = new MoveAssetDelegate(primary.MoveAsset);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, newBinId, newAssetPath,
                     out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -846,13 +846,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 MoveBinDelegate del = new MoveBinDelegate(primary.MoveBin);
                 IAsyncResult aResult = del.BeginInvoke(clientId, binPath, newPath, out err,
                     null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -896,13 +896,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 OpenAssetDelegate del = new OpenAssetDelegate(primary.OpenAsset);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetPath, openFlags,
                     out readWrite, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out readWrite, out err, aResult);
@@ -947,12 +947,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 ReadAttachmentDelegate del = new ReadAttachmentDelegate(primary.ReadAttachment);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, attachmentId, out valid, out err,null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out valid, out err, aResult);
@@ -997,13 +997,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 ReadThumbnailDelegate del = new ReadThumbnailDelegate(primary.ReadThumbnail);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, assetPath, out valid, out err,
                     null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out valid, out err, aResult);
@@ -1051,12 +1051,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 RenameAssetDelegate del = new RenameAssetDelegate(primary.RenameAsset);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, newName, out err,null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -1098,13 +1098,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 RenameBinDelegate del = new RenameBinDelegate(primary.RenameBin);
                 IAsyncResult aResult = del.BeginInvoke(clientId, binPath, newName, out err,
                     null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -1162,13 +1162,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 WriteAttachmentDelegate del = new WriteAttachmentDelegate(primary.WriteAttachment);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, attachmentId, data, out err,
                     null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -1210,13 +1210,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 WriteThumbnailDelegate del = new WriteThumbnailDelegate(primary.WriteThumbnail);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, image, out err, 
                     null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -1341,12 +1341,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 GetAccessRulesDelegate del = new GetAccessRulesDelegate(primary.GetAccessRules);
                 IAsyncResult aResult = del.BeginInvoke(clientId, path, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -1437,13 +1437,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 SetAccessRulesDelegate del = new SetAccessRulesDelegate(primary.SetAccessRules);
                 IAsyncResult aResult = del.BeginInvoke(clientId, path, rulesXml,
                     out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -1486,12 +1486,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 VerifyPermissionDelegate del = new VerifyPermissionDelegate(primary.VerifyPermission);
                 IAsyncResult aResult = del.BeginInvoke(clientId, path, permission, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -1535,12 +1535,12 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 GetAssetStateDelegate del = new GetAssetStateDelegate(primary.GetAssetState);
                 IAsyncResult aResult = del.BeginInvoke(clientId, assetId, assetPath, flags, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -1999,13 +1999,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 ClientUpdateDelegate del = new ClientUpdateDelegate(primary.ClientUpdate);
                 IAsyncResult aResult = del.BeginInvoke(notice, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -2051,13 +2051,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 CloseAllResultsDelegate del = new CloseAllResultsDelegate(primary.CloseAllResults);
                 IAsyncResult aResult = del.BeginInvoke(clientId, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -2103,13 +2103,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 CloseResultsDelegate del = new CloseResultsDelegate(primary.CloseResults);
                 IAsyncResult aResult = del.BeginInvoke(resultCode, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -2160,13 +2160,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             index = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 CopyDelegate del = new CopyDelegate(primary.Copy);
                 IAsyncResult aResult = del.BeginInvoke(volume, flags, out snapshot, out iterCount, out index, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out snapshot, out iterCount, out index, out err, aResult);
@@ -2216,13 +2216,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             int attempt = 0;
             ushort ret = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 EnumerateAssetsDelegate del = new EnumerateAssetsDelegate(primary.EnumerateAssets);
                 IAsyncResult aResult = del.BeginInvoke(clientId, binPath, out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -2268,13 +2268,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             ushort ret = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 EnumerateBinsDelegate del = new EnumerateBinsDelegate(primary.EnumerateBins);
                 IAsyncResult aResult = del.BeginInvoke(clientId, parentPath, out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -2320,13 +2320,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             ushort ret = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 EnumerateVolumesDelegate del = new EnumerateVolumesDelegate(primary.EnumerateVolumes);
                 IAsyncResult aResult = del.BeginInvoke(clientId, out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -2371,13 +2371,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             string ret = "";
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetAssetIdDelegate del = new GetAssetIdDelegate(primary.GetAssetId);
                 IAsyncResult aResult = del.BeginInvoke(assetPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -2423,13 +2423,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             string ret = "";
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetAssetPathDelegate del = new GetAssetPathDelegate(primary.GetAssetPath);
                 IAsyncResult aResult = del.BeginInvoke(volume, assetId, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -2476,13 +2476,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             object ret = null;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetAssetPropertyDelegate del = new GetAssetPropertyDelegate(primary.GetAssetProperty);
                 IAsyncResult aResult = del.BeginInvoke(assetPath, propertyQuery, out valid, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out valid, out err, aResult);
@@ -2529,13 +2529,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             string ret = "";
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetBaseDirDelegate del = new GetBaseDirDelegate(primary.GetBaseDir);
                 IAsyncResult aResult = del.BeginInvoke(volume, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -2580,13 +2580,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             string ret = "";
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetBinIdDelegate del = new GetBinIdDelegate(primary.GetBinId);
                 IAsyncResult aResult = del.BeginInvoke(binPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -2632,13 +2632,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             string ret = "";
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetBinPathDelegate del = new GetBinPathDelegate(primary.GetBinPath);
                 IAsyncResult aResult = del.BeginInvoke(volume, binId, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -2685,13 +2685,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             object ret = null;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetBinPropertyDelegate del = new GetBinPropertyDelegate(primary.GetBinProperty);
                 IAsyncResult aResult = del.BeginInvoke(binPath, propertyQuery, out valid, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out valid, out err, aResult);
@@ -2737,13 +2737,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             object snapshot = null;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetChangesDelegate del = new GetChangesDelegate(primary.GetChanges);
                 IAsyncResult aResult = del.BeginInvoke(ref iterCount, ref index, maxCount, all, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     snapshot = del.EndInvoke(ref iterCount, ref index, out err, aResult);
@@ -2790,13 +2790,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             object ret = null;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetExtensionPropertyDelegate del = new GetExtensionPropertyDelegate(primary.GetExtensionProperty);
                 IAsyncResult aResult = del.BeginInvoke(volume, extensionId, propertyQuery, out valid, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out valid, out err, aResult);
@@ -2847,13 +2847,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             string ret = "";
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetInstanceIdDelegate del = new GetInstanceIdDelegate(primary.GetInstanceId);
                 IAsyncResult aResult = del.BeginInvoke(out updateCount, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out updateCount, out err, aResult);
@@ -2899,13 +2899,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             int ret = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetNumAssetsDelegate del = new GetNumAssetsDelegate(primary.GetNumAssets);
                 IAsyncResult aResult = del.BeginInvoke(binPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out err, aResult);
@@ -2952,14 +2952,14 @@ namespace IxmeZo.Mseries.MetadataSrv
             object ret = null;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetResultPropertyDelegate del = new GetResultPropertyDelegate(primary.GetResultProperty);
                 IAsyncResult aResult = del.BeginInvoke(resultCode, propertyQuery, startIndex, maxCount,
                     out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -3011,14 +3011,14 @@ namespace IxmeZo.Mseries.MetadataSrv
             object ret = null;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetXmlResultsDelegate del = new GetXmlResultsDelegate(primary.GetXmlResults);
                 IAsyncResult aResult = del.BeginInvoke(resultCode, startIndex, maxCount, out count,
                     out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -3066,13 +3066,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 RemoveIdDelegate del = new RemoveIdDelegate(primary.RemoveId);
                 IAsyncResult aResult = del.BeginInvoke(id, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -3118,13 +3118,13 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 RenameIdDelegate del = new RenameIdDelegate(primary.RenameId);
                 IAsyncResult aResult = del.BeginInvoke(id, newPath, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     del.EndInvoke(out err, aResult);
@@ -3169,13 +3169,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             ushort ret = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 SelectDelegate del = new SelectDelegate(primary.Select);
                 IAsyncResult aResult = del.BeginInvoke(clientId, volume, query, out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -3225,13 +3225,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             ushort ret = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 SelectAssetsDelegate del = new SelectAssetsDelegate(primary.SelectAssets);
                 IAsyncResult aResult = del.BeginInvoke(clientId, volume, where, out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -3277,13 +3277,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             ushort ret = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 SelectBinsDelegate del = new SelectBinsDelegate(primary.SelectBins);
                 IAsyncResult aResult = del.BeginInvoke(clientId, volume, where, out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -3329,13 +3329,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             ushort ret = 0;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 SelectExtensionDelegate del = new SelectExtensionDelegate(primary.SelectExtension);
                 IAsyncResult aResult = del.BeginInvoke(clientId, volume, where, out count, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out count, out err, aResult);
@@ -3382,13 +3382,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             bool ret = false;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 TryGetAssetIdDelegate del = new TryGetAssetIdDelegate(primary.TryGetAssetId);
                 IAsyncResult aResult = del.BeginInvoke(assetPath, out assetId, out binId, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out assetId, out binId, out err, aResult);
@@ -3436,13 +3436,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             parentId = String.Empty;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 TryGetBinIdDelegate del = new TryGetBinIdDelegate(primary.TryGetBinId);
                 IAsyncResult aResult = del.BeginInvoke(binPath, out binId, out parentId, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     ret = del.EndInvoke(out binId, out parentId, out err, aResult);
@@ -3529,13 +3529,13 @@ namespace IxmeZo.Mseries.MetadataSrv
             object snapshot = null;
             int attempt = 0;
             WaitResult result = WaitResult.WaitTimeout;
-            for (int ii = 0; ii < 1; ++ii)
+            for (int ii = 0; ii < MetadataConnection.MaxRetries; ++ii)
             {
                 Exception err;
                 GetChangesDelegate del = new GetChangesDelegate(primary.GetChanges);
                 IAsyncResult aResult = del.BeginInvoke(ref iterCount, ref index, maxCount, all, out err, null, del);
                 result = MetadataConnection.WaitForDelegate(primary, backup, aResult,
-                    NormalTimeout, 6, ref attempt);
+                    NormalTimeout, MetadataConnection.WaitLimit, ref attempt);
                 if (result == WaitResult.WaitSucceeded)
                 {
                     snapshot = del.EndInvoke(ref iterCount, ref index, out err, aResult);
