@@ -12,7 +12,6 @@ using System.Collections;
 using Microsoft.Win32;
 using System.Runtime.Remoting.Channels.Tcp;
 using SecurityLib;
-using IxmeZo.Mseries.Security;
 
 namespace IxmeZo.Mseries.MetadataSrv {
     public class MetadataConnection {
@@ -329,17 +328,17 @@ namespace IxmeZo.Mseries.MetadataSrv {
                             // If server is primary and metadata clips are cached, get server changes to update the cache
                             if (serverPrimary && _useClipCache) {
                                 // CQ:125960 - call GetServerChanges asyncrhonously so it can be timed out
-                                Exception WebServiceError;
-                                MetadataConnection.GetServerChangesDelegate GetChangesDelegate1 = GetServerChanges;
-                                IAsyncResult GetChangesAr1 = GetChangesDelegate1.BeginInvoke(ref _chgIterCount, ref _chgIndex, out WebServiceError, null, GetChangesDelegate1);
+                                Exception err;
+                                GetServerChangesDelegate del = GetServerChanges;
+                                IAsyncResult aResult = del.BeginInvoke(ref _chgIterCount, ref _chgIndex, out err, null, del);
                                 int waitTotal = 0;
-                                WaitResult result1 = MetadataConnection.WaitForDelegate(this, null, GetChangesAr1, 3000, WaitLimit, ref waitTotal);
-                                if (result1 == WaitResult.WaitOK) {
-                                    snapShot = GetChangesDelegate1.EndInvoke(ref _chgIterCount, ref _chgIndex, out WebServiceError, GetChangesAr1);
+                                WaitResult result = WaitForDelegate(this, null, aResult, MetadataProxy.NormalTimeout, WaitLimit, ref waitTotal);
+                                if (result == WaitResult.WaitOK) {
+                                    snapShot = del.EndInvoke(ref _chgIterCount, ref _chgIndex, out err, aResult);
                                 } else {
                                     LogAccess.LogMsg("RunConnectionMonitor(): timed out on '{0}'.", ServerName);
                                     // abandon the wait-for-delegates
-                                    AbandonDelegate(GetChangesAr1);
+                                    AbandonDelegate(aResult);
                                 }
                             }
                         }
@@ -373,13 +372,13 @@ namespace IxmeZo.Mseries.MetadataSrv {
                                         IsCachingClips = true;
                                         LogAccess.LogMsg("Caching clips from {0} for '{1}'", _serverName, rVolume);
                                         MetadataCache.Copy(rVolume, 0, out cacheViaMemory, out _chgIterCount, out _chgIndex);
-                                        if (cacheViaMemory.GetType() == typeof(System.IO.MemoryStream)) {
+                                        if (cacheViaMemory.GetType() == typeof(MemoryStream)) {
                                             string filePath = k_tempSnapshotDBPath;
                                             MemoryStream ms = (MemoryStream)cacheViaMemory;
                                             if (File.Exists(filePath)) {
                                                 File.Delete(filePath);
                                             }
-                                            using (FileStream sourceFile = System.IO.File.Create(filePath)) {
+                                            using (FileStream sourceFile = File.Create(filePath)) {
                                                 ms.CopyTo(sourceFile);
                                             }
                                             _dbCacheAccess.Attach(rVolume, 0, filePath);
@@ -390,7 +389,7 @@ namespace IxmeZo.Mseries.MetadataSrv {
                                             if (File.Exists(filePath)) {
                                                 File.Delete(filePath);
                                             }
-                                            using (FileStream sourceFile = System.IO.File.Create(filePath)) {
+                                            using (FileStream sourceFile = File.Create(filePath)) {
                                                 sourceFile.Write(ba, 0, ba.Length);
                                             }
                                             _dbCacheAccess.Attach(rVolume, 0, filePath);
@@ -411,7 +410,7 @@ namespace IxmeZo.Mseries.MetadataSrv {
                                             if (string.IsNullOrEmpty(vfsRoot)) {
                                                 _dbCacheAccess.Attach(rVolume, 0, cacheViaMemory);
                                             } else {
-                                                IxmeZo.Mseries.Security.UserCredentials2 creds = new IxmeZo.Mseries.Security.UserCredentials2(vfsUser, vfsPassword, "", false);
+                                                UserCredentials2 creds = new UserCredentials2(vfsUser, vfsPassword, "", false);
                                                 using (creds.Impersonate()) {
                                                     string dbCacheFile;
                                                     string cacheFileResponse = (string)cacheViaMemory;
