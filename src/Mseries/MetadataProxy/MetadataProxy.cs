@@ -132,7 +132,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             if (result == WaitResult.WaitTimeout)
             {
-                string description = string.Format("ModifyAsset(): AssetExists out for '{0}'", assetPath);
+                string description = string.Format("AssetExists(): timed out for '{0}'", assetPath);
                 MetadataException exc = new MetadataException(description, -2147200430);
                 exc.LogError();
                 exc.LogEntryPoint("MetadataProxy.AssetExists");
@@ -247,7 +247,6 @@ namespace IxmeZo.Mseries.MetadataSrv
                 string fsm2 = "";
                 bool isFSM = false;
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IxmeZo Group\MAN");
-                RegistryKey roleKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IxmeZo Group\MAN\ServerRoles");
                 if (key != null)
                 {
                     fsm1 = (string)key.GetValue("FSM1", "", RegistryValueOptions.None);
@@ -256,7 +255,6 @@ namespace IxmeZo.Mseries.MetadataSrv
                 }
 
                 // Determine all volumes on this computer
-                List<string> ignoreVolumes = new List<string>();
                 RegistryKey volKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IxmeZo Group\MAN\vfs");
                 if (volKey != null)
                 {
@@ -526,7 +524,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 string description = string.Format("DeleteAttachment(): timed out for '{0}'", assetId);
                 MetadataException exc = new MetadataException(description, -2147200430);
                 exc.LogError();
-                exc.LogEntryPoint("DeleteAttachment.ModifyAsset");
+                exc.LogEntryPoint("MetadataProxy.DeleteAttachment");
                 exc.ThrowComError();
             }
         }
@@ -664,7 +662,6 @@ namespace IxmeZo.Mseries.MetadataSrv
                     LogAccess.LogMsg("DisconnectEx: Removing '{0}'", volume);
                 }
 
-                List<string> voulumesToRemove = new List<string>();
                 List<MetadataConnection> connectionsToRemove = new List<MetadataConnection>();
 
                 int remainingConnections = 0;
@@ -1382,8 +1379,7 @@ namespace IxmeZo.Mseries.MetadataSrv
         public delegate void RegisterClientDelegate(string machine, string name, string password, string domain, bool encrypted, string clientId, out Exception err);
         public string RegisterClientEx(string machine, string name, string password, string domain, bool encrypted)
         {
-            Guid g = Guid.NewGuid();
-            string clientId = g.ToString();
+            string clientId = Guid.NewGuid().ToString();
             Exception err;
             List<MetadataConnection> serverConnections = GetConnectionList();
             foreach (MetadataConnection connection in serverConnections)
@@ -1737,7 +1733,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             }
         }
 
-        // Reconnects to the primary server if the previous primary faileds. Returns false if the
+        // Reconnects to the primary server if the previous primary failed. Returns false if the
         // command needs to be retried. Returns true if the attempt was successful or has failed
         // (reconnection failed). 
         private bool ProcessDelegateReturn(MetadataConnection primary, MetadataConnection backup,
@@ -1934,9 +1930,8 @@ namespace IxmeZo.Mseries.MetadataSrv
 
                 if (!connected)
                 {
-                    string msg = string.Format("Waiting for connection to either '{0}' or '{1}'...",
+                    LogAccess.LogMsg("Waiting for connection to either '{0}' or '{1}'...",
                         fsm1.ServerName, fsm2.ServerName);
-                    LogAccess.LogMsg(msg);
                 }
             }
 
@@ -1984,7 +1979,7 @@ namespace IxmeZo.Mseries.MetadataSrv
         }
         #endregion
 
-        #region IMetadataSrvProxy4 Members
+        #region IMetadataCache Members
         public delegate void ClientUpdateDelegate(string notice, out Exception err);
         public void ClientUpdate(string notice)
         {
