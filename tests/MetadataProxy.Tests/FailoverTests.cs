@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MetadataProxyTests
 {
-    // Job 13: a primary/backup pair on 127.0.0.1 and 127.0.0.2, and a server that stops answering.
+    // Failover: a primary/backup pair on 127.0.0.1 and 127.0.0.2, and a server that stops answering.
     public class FailoverTests
     {
         private const int TimedOut = -2147200430;

@@ -3,8 +3,8 @@ using Xunit;
 
 namespace MetadataProxyTests
 {
-    // Jobs 9 and 10 on records made through the server, answered by the server's IMetadataCache
-    // or, with the clip cache, by DBCacheAccess.
+    // Queries, ids, paths and properties of records made through the server, answered by the
+    // server's IMetadataCache or, with the clip cache, by DBCacheAccess.
     public abstract class QueryJobTests : ServerTest
     {
         private const int NotFound = -2147024894;

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace MetadataProxyTests
 {
-    // Jobs 1-8 through the server, with no clip cache.
+    // Connection, clients, bins, assets, opens, attachments, access rules and notices through the
+    // server, with no clip cache.
     public class ServerJobTests : ServerTest
     {
         private const string Story = "MV1:/News/Story1";
