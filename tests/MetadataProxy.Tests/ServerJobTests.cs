@@ -34,6 +34,15 @@ namespace MetadataProxyTests
         }
 
         [Fact]
+        public void DisconnectExTakesAnArrayOfVolumesLikeConnectExAndIgnoresTheirCase()
+        {
+            Proxy.ConnectEx("127.0.0.1", null, new[] { "MV1:" }, false);
+            Proxy.DisconnectEx(new[] { "mv1:" });
+            Assert.False(Proxy.IsServerConnected("MV1:"));
+            Assert.Empty((string[])Proxy.GetVolumes());
+        }
+
+        [Fact]
         public void ConnectTakesTheServerAndVolumeFromTheRegistry()
         {
             using (RegistryKey man = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\IxmeZo Group\MAN"))

@@ -252,6 +252,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                     fsm1 = (string)key.GetValue("FSM1", "", RegistryValueOptions.None);
                     fsm2 = (string)key.GetValue("FSM2", "", RegistryValueOptions.None);
                     isFSM = (fsm1.Length > 0);
+                    key.Close();
                 }
 
                 // Determine all volumes on this computer
@@ -271,6 +272,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                                 _volumes.Add(vol);
                         }
                     }
+                    volKey.Close();
                 }
 
                 if (_volumes.Count > 0)
@@ -661,6 +663,10 @@ namespace IxmeZo.Mseries.MetadataSrv
                     removeVols.Add(volume);
                     LogAccess.LogMsg("DisconnectEx: Removing '{0}'", volume);
                 }
+                else
+                {
+                    removeVols.AddRange((string[])volumes);
+                }
 
                 List<MetadataConnection> connectionsToRemove = new List<MetadataConnection>();
 
@@ -676,7 +682,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                                 connectionsToRemove.Add(con);
                                 for (int ii = _volumes.Count - 1; ii >= 0; --ii)
                                 {
-                                    if (string.Compare(_volumes[ii], vol) == 0)
+                                    if (string.Compare(_volumes[ii], vol, true) == 0)
                                     {
                                         _volumes.RemoveAt(ii);
                                         break;
@@ -1290,14 +1296,16 @@ namespace IxmeZo.Mseries.MetadataSrv
 
                     MetadataConnection conBackup = null;
                     conMaster.Connect(serverName1, localVolumes, noticeCache, useClipCache);
-                    _connectionList.Add(conMaster);
+                    lock (_connectionLock)
+                        _connectionList.Add(conMaster);
 
                     // Create a connection to the second server if it was specified
                     if (serverName2 != null && serverName2.Length > 0)
                     {
                         conBackup = new MetadataConnection();
                         conBackup.Connect(serverName2, localVolumes, noticeCache, useClipCache);
-                        _connectionList.Add(conBackup);
+                        lock (_connectionLock)
+                            _connectionList.Add(conBackup);
                     }
 
                     WaitForConnection(conMaster, conBackup);
@@ -1940,7 +1948,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             // If backup, wait for backup clip list caching to complete. Even if
             // we are primary, some requests (AddNotice) can be serviced by the backup
-            if (!fsm1.IsPrimary && !fsm2.IsPrimary)
+            if (!fsm1.IsPrimary || !fsm2.IsPrimary)
             {
                 while (fsm1.IsCachingClips || fsm2.IsCachingClips)
                     Thread.Sleep(MinDeleteTs);
