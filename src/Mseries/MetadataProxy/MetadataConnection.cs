@@ -193,9 +193,20 @@ namespace IxmeZo.Mseries.MetadataSrv {
             } catch {}               
        }
 
-        // Save wait-for-delegate call in a list to be abandoned
+        // Save wait-for-delegate call in a list to be abandoned, and end those that have completed
         private void AbandonDelegate(IAsyncResult aResult) {
             lock (_abandonedDelegateList) {
+                for (int i = _abandonedDelegateList.Count - 1; i >= 0; i--) {
+                    IAsyncResult done = _abandonedDelegateList[i];
+                    if (done.IsCompleted) {
+                        uint iterCount = 0;
+                        int index = 0;
+                        Exception err;
+                        ((GetServerChangesDelegate)done.AsyncState).EndInvoke(ref iterCount, ref index, out err, done);
+                        done.AsyncWaitHandle.Close();
+                        _abandonedDelegateList.RemoveAt(i);
+                    }
+                }
                 _abandonedDelegateList.Add(aResult);
             }
         }
@@ -358,9 +369,9 @@ namespace IxmeZo.Mseries.MetadataSrv {
                     Thread.Sleep(15000);
                 }
                 bool isPrimary;
-                if (!ConnectToServer(out isPrimary) && !_exitThreads) {
+                if (!ConnectToServer(out isPrimary)) {
                     FailConnection();
-                    Thread.Sleep(15000); // wait 15 secs to reconnect
+                    if (!_exitThreads) Thread.Sleep(15000); // wait 15 secs to reconnect
                 } else {
                     // verify the cache is loaded for each root volume
                     try {
@@ -406,6 +417,7 @@ namespace IxmeZo.Mseries.MetadataSrv {
                                                 if (!string.IsNullOrEmpty(vfsPassword)) {
                                                     vfsPassword = Crypto.DecryptData(vfsPassword);
                                                 }
+                                                rk.Close();
                                             }
                                             if (string.IsNullOrEmpty(vfsRoot)) {
                                                 _dbCacheAccess.Attach(rVolume, 0, cacheViaMemory);
