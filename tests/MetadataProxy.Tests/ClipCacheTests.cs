@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using IxmeZo.Mseries.MetadataSrv;
 using Xunit;
@@ -87,6 +88,29 @@ namespace MetadataProxyTests
             Assert.Equal(0, count);
             Proxy.EnumerateAssets(bob, "MV1:/Secret", out count);
             Assert.Equal(1, count);
+        }
+
+        [Fact]
+        public void ExcludingBinsFromAResultWithoutBinIdsLeavesItsRows()
+        {
+            Connect(true);
+            Proxy.CreateBin(ClientId, "MV1:/News");
+            string id, parentId;
+            WaitUntil(() => Proxy.TryGetBinId("MV1:/News", out id, out parentId));
+            int count;
+            ushort result = Proxy.SelectBins(ClientId, "MV1:", "", out count);
+            Assert.Equal(1, new DBCacheAccess(true).ExcludeResultBinInfo(result, new[] { "MV1:/Secret" }));
+        }
+
+        [Fact]
+        public void ASnapshotThatCannotBeOpenedLeavesNoCopyBehind()
+        {
+            string snapshot = Path.GetTempFileName();
+            File.WriteAllText(snapshot, "not a database, but long enough to be read as one");
+            int copies = Directory.GetFiles(Path.GetTempPath(), "MetadataCache-*.db").Length;
+            Assert.ThrowsAny<Exception>(() => new DBCacheAccess(true).Attach("MV2:", 0, snapshot));
+            Assert.Equal(copies, Directory.GetFiles(Path.GetTempPath(), "MetadataCache-*.db").Length);
+            File.Delete(snapshot);
         }
 
         [Fact]

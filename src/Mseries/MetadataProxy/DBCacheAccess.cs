@@ -66,8 +66,14 @@ namespace IxmeZo.Mseries.MetadataSrv {
                     v.File = copy;
                 }
                 v.Connection = new SqliteConnection("Data Source=" + v.File);
-                v.Connection.Open();
-                Execute(v.Connection, Schema);
+                try {
+                    v.Connection.Open();
+                    Execute(v.Connection, Schema);
+                } catch {
+                    v.Connection.Close();
+                    if (v.Copied) System.IO.File.Delete(v.File);
+                    throw;
+                }
                 _volumes[volume] = v;
             }
         }
@@ -278,7 +284,7 @@ namespace IxmeZo.Mseries.MetadataSrv {
             lock (_lock) {
                 Result result = GetResult(resultCode);
                 int column = Column(result, "binid");
-                result.Rows.RemoveAll(row => binIds.Contains(Convert.ToString(row[column])));
+                if (column != -1) result.Rows.RemoveAll(row => binIds.Contains(Convert.ToString(row[column])));
                 return result.Rows.Count;
             }
         }
